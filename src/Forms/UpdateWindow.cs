@@ -46,7 +46,7 @@ namespace NESYSRevivalLauncher.Forms
 
                 MessageBox.Show("Done! Please check HOSTS file");
 
-                return;
+                Environment.Exit(0);
             }
 
             if (args.Contains("-utility") || args.Contains("-u") || (GetAsyncKeyState(Keys.ShiftKey) & 0x8000) == 0x8000)
