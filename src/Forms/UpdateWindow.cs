@@ -15,7 +15,7 @@ namespace NESYSRevivalLauncher.Forms
 {
     public partial class UpdateWindow : Form
     {
-        private const string WEB_SERVER_UPDATE_PATH = "https://revival-server.example/NESYSRevivalProject/Program";
+        private static readonly string WEB_SERVER_UPDATE_PATH = Properties.Settings.Default.UpdateServerPath;
         private const string GAME_SERVER_DOMAIN_TO_REDIRECT = "siru4cc.battlegear.net";
         private const string KEY_EDITOR_APPDATA_PATH = "NESYSRevivalProfileEditor";
 

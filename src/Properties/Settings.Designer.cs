@@ -12,5 +12,14 @@ namespace NESYSRevivalLauncher.Properties {
                 return defaultInstance;
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://revival-server.example/NESYSRevivalProject/Program")]
+        public string UpdateServerPath {
+            get {
+                return ((string)(this["UpdateServerPath"]));
+            }
+        }
     }
 }
