@@ -41,7 +41,8 @@ namespace NESYSRevivalLauncher.Tests
     }
 
     /// <summary>
-    /// Starts a copy of the built launcher the way its user does, with its own ApplicationData, temp and game
+    /// Starts a copy of the built launcher the way its user does, with its own home (the file dialog opens in its
+    /// Desktop and refuses a typed path when that is missing), ApplicationData, temp and game
     /// folders, and answers its windows as a person would (xdotool on the DISPLAY). Puts HOSTS back when disposed.
     /// </summary>
     internal sealed class Launcher : IDisposable
@@ -64,6 +65,7 @@ namespace NESYSRevivalLauncher.Tests
             Directory.CreateDirectory(Game);
             Directory.CreateDirectory(Temp);
             Directory.CreateDirectory(Path.Combine(Dir, "config"));
+            Directory.CreateDirectory(Path.Combine(Dir, "Desktop"));
             var bin = Path.Combine(Root, "src", "bin", "Debug", "net48");
             Directory.CreateDirectory(Path.Combine(Dir, "bin"));
             foreach (var file in Directory.GetFiles(bin))
@@ -83,6 +85,7 @@ namespace NESYSRevivalLauncher.Tests
                 WorkingDirectory = Dir
             };
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
+            start.EnvironmentVariables["HOME"] = Dir;
             start.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(Dir, "config");
             start.EnvironmentVariables["TMPDIR"] = Temp;
             start.EnvironmentVariables["PATH"] = Path.Combine(Root, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH");

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using Xunit;
 
 namespace NESYSRevivalLauncher.Tests
@@ -30,9 +31,15 @@ namespace NESYSRevivalLauncher.Tests
             Assert.All(bytes.Skip(ServerNameOffset + GameServer.Length + 1), b => Assert.Equal(0xFF, b));
         }
 
+        /// <summary>The launcher may exit before the editor it started has written its arguments: waits for them.</summary>
         private static void AssertEditorStarted(Launcher launcher, string args)
         {
-            Assert.Equal(Path.Combine(launcher.Dir, "bin", "NESYSRevivalLauncher.exe") + args, File.ReadAllText(Path.Combine(launcher.AppData, "editor-args.txt")));
+            var file = Path.Combine(launcher.AppData, "editor-args.txt");
+            for (var tries = 0; tries < 100 && !(File.Exists(file) && new FileInfo(file).Length > 0); tries++)
+            {
+                Thread.Sleep(100);
+            }
+            Assert.Equal(Path.Combine(launcher.Dir, "bin", "NESYSRevivalLauncher.exe") + args, File.ReadAllText(file));
         }
 
         // Utility mode
