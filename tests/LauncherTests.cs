@@ -203,8 +203,8 @@ namespace NESYSRevivalLauncher.Tests
                 launcher.Start("-h");
                 launcher.Answer("OK");
                 Assert.Equal(0, launcher.Exit());
-                Assert.Empty(File.ReadAllLines(Launcher.HostsFiles[0]));
-                Assert.Equal(new[] { "127.0.0.1 localhost", Redirect }, File.ReadAllLines(Launcher.HostsFiles[1]));
+                Assert.Equal(new[] { "127.0.0.1 localhost", Redirect }, File.ReadAllLines(Launcher.HostsFiles[0]));
+                Assert.Equal(new[] { "127.0.0.1 localhost" }, File.ReadAllLines(Launcher.HostsFiles[1]));
             }
         }
 

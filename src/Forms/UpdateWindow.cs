@@ -42,9 +42,7 @@ namespace NESYSRevivalLauncher.Forms
 
             if (args.Contains("-hosts") || args.Contains("-h"))
             {
-                await ModifyHostsAsync();
-
-                MessageBox.Show("Done! Please check HOSTS file");
+                MessageBox.Show(await ModifyHostsAsync() ? "Done! Please check HOSTS file" : "Failed to modify HOSTS file! Please check permissions.");
 
                 Environment.Exit(0);
             }
@@ -69,8 +67,7 @@ namespace NESYSRevivalLauncher.Forms
                 {
                     if (IsAdministrator())
                     {
-                        await ModifyHostsAsync();
-                        MessageBox.Show("Done! Please check HOSTS file");
+                        MessageBox.Show(await ModifyHostsAsync() ? "Done! Please check HOSTS file" : "Failed to modify HOSTS file! Please check permissions.");
                     }
                     else
                     {
@@ -317,6 +314,11 @@ namespace NESYSRevivalLauncher.Forms
             byte[] bytes = File.ReadAllBytes(file);
             byte[] check = new byte[22];
 
+            if (bytes.Length <= 0x376f5c + check.Length)
+            {
+                return false;
+            }
+
             Buffer.BlockCopy(bytes, 0x376f5c, check, 0, check.Length);
 
             if (Encoding.ASCII.GetString(check).StartsWith("revival-server.example"))
@@ -357,10 +359,9 @@ namespace NESYSRevivalLauncher.Forms
                 var path = Environment.SystemDirectory + @"\drivers\etc\hosts";
                 var file = File.ReadAllLines(path).ToList();
 
-                if (file.Count < 1)
+                if (file.Count < 1 && File.Exists(Environment.SystemDirectory + @"\drivers\etc\hosts.ics"))
                 {
-                    path = Environment.SystemDirectory + @"\drivers\etc\hosts.ics";
-                    file = File.ReadAllLines(path).ToList();
+                    file = File.ReadAllLines(Environment.SystemDirectory + @"\drivers\etc\hosts.ics").ToList();
                 }
 
                 var redirectIp = await GetFileAsync("redirectip.txt");
