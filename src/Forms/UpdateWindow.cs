@@ -359,9 +359,11 @@ namespace NESYSRevivalLauncher.Forms
                 var path = Environment.SystemDirectory + @"\drivers\etc\hosts";
                 var file = File.ReadAllLines(path).ToList();
 
-                if (file.Count < 1 && File.Exists(Environment.SystemDirectory + @"\drivers\etc\hosts.ics"))
+                var icsPath = Environment.SystemDirectory + @"\drivers\etc\hosts.ics";
+
+                if (file.Count < 1 && File.Exists(icsPath))
                 {
-                    file = File.ReadAllLines(Environment.SystemDirectory + @"\drivers\etc\hosts.ics").ToList();
+                    file = File.ReadAllLines(icsPath).ToList();
                 }
 
                 var redirectIp = await GetFileAsync("redirectip.txt");
