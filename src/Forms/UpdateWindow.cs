@@ -274,7 +274,7 @@ namespace NESYSRevivalLauncher.Forms
 
                 if (!checkVersion)
                 {
-                    Directory.Delete(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\NESYSRevivalProfileEditor", true);
+                    Directory.Delete(_appdataPath, true);
                     MessageBox.Show("The server is busy.\nPlease wait a while", "NESYS Profile Editor", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                 }
 
