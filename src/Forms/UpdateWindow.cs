@@ -323,7 +323,7 @@ namespace NESYSRevivalLauncher.Forms
 
             if (Encoding.ASCII.GetString(check).StartsWith("revival-server.example"))
             {
-                var bytesToWrite = new byte[22];
+                var bytesToWrite = new byte[check.Length];
                 insertBytesIntoBuffer(bytesToWrite, Encoding.ASCII.GetBytes(GAME_SERVER_DOMAIN_TO_REDIRECT), 0, false);
                 insertBytesIntoBuffer(bytes, bytesToWrite, 0x376f5c, true);
 
