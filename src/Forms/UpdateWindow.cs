@@ -477,7 +477,7 @@ namespace NESYSRevivalLauncher.Forms
 
             if (nullTerminate)
             {
-                buf[startIndex + bufToInsert.Length] = (byte)0;
+                buf[startIndex + bufToInsert.Length] = 0;
             }
         }
 
