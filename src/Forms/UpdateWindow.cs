@@ -357,24 +357,24 @@ namespace NESYSRevivalLauncher.Forms
             try
             {
                 var path = Environment.SystemDirectory + @"\drivers\etc\hosts";
-                var file = File.ReadAllLines(path).ToList();
+                var lines = File.ReadAllLines(path).ToList();
 
                 var icsPath = Environment.SystemDirectory + @"\drivers\etc\hosts.ics";
 
-                if (file.Count < 1 && File.Exists(icsPath))
+                if (lines.Count < 1 && File.Exists(icsPath))
                 {
-                    file = File.ReadAllLines(icsPath).ToList();
+                    lines = File.ReadAllLines(icsPath).ToList();
                 }
 
                 var redirectIp = await GetFileAsync("redirectip.txt");
 
-                foreach (var a in file.Where(x => x.Contains(GAME_SERVER_DOMAIN_TO_REDIRECT) && !x.StartsWith("#")).ToList())
+                foreach (var line in lines.Where(x => x.Contains(GAME_SERVER_DOMAIN_TO_REDIRECT) && !x.StartsWith("#")).ToList())
                 {
-                    file.Remove(a);
+                    lines.Remove(line);
                 }
 
-                file.Add($"{redirectIp} {GAME_SERVER_DOMAIN_TO_REDIRECT} # Necessary for operation of NESYS Revival Project");
-                File.WriteAllLines(path, file);
+                lines.Add($"{redirectIp} {GAME_SERVER_DOMAIN_TO_REDIRECT} # Necessary for operation of NESYS Revival Project");
+                File.WriteAllLines(path, lines);
                 Process.Start("ipconfig", "/flushdns");
 
                 return true;
